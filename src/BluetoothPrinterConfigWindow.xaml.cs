@@ -313,9 +313,9 @@ namespace BrinoNix
                     // A response that is not a JSON object is ignored and nothing changes.
                     if (device.ValueKind == System.Text.Json.JsonValueKind.Object)
                     {
-                        var deviceIdElement = device.GetProperty("id");
-                        // A missing or non-numeric "id" throws here and is reported by the catch
-                        // below.
+                        var deviceIdElement = device.GetProperty("address");
+                        // A missing or non-numeric "address" throws here and is reported by the
+                        // catch below.
                         ulong deviceId = deviceIdElement.GetUInt64();
                         
                         // Try to get device name from the response

@@ -211,7 +211,7 @@ namespace BrinoNix
 
                     if (_printHandler != null)
                     {
-                        _printHandler.PrintKOTToUSB("Test KOT Print");
+                        _printHandler.PrintKOTToUSB("{\"items\":[]}");
                         MessageBox.Show("Test KOT sent to printer!", "Success", 
                                        MessageBoxButton.OK, MessageBoxImage.Information);
                     }
