@@ -14,6 +14,7 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using BrinoNix.Bluetooth;
+using BrinoNix.Services;
 
 namespace BrinoNix
 {

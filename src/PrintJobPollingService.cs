@@ -301,7 +301,7 @@ namespace BrinoNix
             return string.IsNullOrEmpty(_authToken) || DateTime.Now >= _tokenExpiryTime;
         }
 
-        private async Task PollForPrintJobs()
+        internal async Task PollForPrintJobs()
         {
             // The timer fires its callback on every interval whether or not the previous poll has
             // finished, so this flag makes a poll that overlaps a running one return at once. A
