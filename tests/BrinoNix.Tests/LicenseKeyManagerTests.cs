@@ -5,6 +5,9 @@ using Microsoft.AspNetCore.Builder;
 using PosServer;
 using Xunit;
 
+// The test classes run one after another, so none takes the free port that another is about to bind
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrinoNix.Tests;
 
 public class LicenseKeyManagerTests
