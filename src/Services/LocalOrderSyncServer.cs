@@ -63,9 +63,10 @@ namespace BrinoNix.Services
 
             app.MapPost("/api/orders", async (HttpRequest request) =>
             {
-                var orderJson = await ReadJsonBodyAsync(request);
-                if (orderJson == null)
+                var order = await ReadJsonBodyAsync(request);
+                if (order == null)
                     return Results.BadRequest(new { success = false });
+                var orderJson = order.Value.GetRawText();
                 if (SaveOrderCallback == null)
                     return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
 
@@ -79,15 +80,11 @@ namespace BrinoNix.Services
             {
                 var body = await ReadJsonBodyAsync(request);
                 string? status = null;
-                if (body != null)
+                if (body is { ValueKind: JsonValueKind.Object } root &&
+                    root.TryGetProperty("status", out var statusProp) &&
+                    statusProp.ValueKind == JsonValueKind.String)
                 {
-                    using var document = JsonDocument.Parse(body);
-                    if (document.RootElement.ValueKind == JsonValueKind.Object &&
-                        document.RootElement.TryGetProperty("status", out var statusProp) &&
-                        statusProp.ValueKind == JsonValueKind.String)
-                    {
-                        status = statusProp.GetString();
-                    }
+                    status = statusProp.GetString();
                 }
                 if (string.IsNullOrEmpty(status))
                     return Results.BadRequest(new { success = false });
@@ -202,9 +199,9 @@ namespace BrinoNix.Services
         }
 
         /// <summary>
-        /// The request body when it is JSON, else null.
+        /// The request body parsed, when it is JSON, else null.
         /// </summary>
-        private static async Task<string?> ReadJsonBodyAsync(HttpRequest request)
+        private static async Task<JsonElement?> ReadJsonBodyAsync(HttpRequest request)
         {
             using var reader = new StreamReader(request.Body);
             var body = await reader.ReadToEndAsync();
@@ -212,8 +209,7 @@ namespace BrinoNix.Services
                 return null;
             try
             {
-                using var document = JsonDocument.Parse(body);
-                return body;
+                return JsonSerializer.Deserialize<JsonElement>(body);
             }
             catch (JsonException)
             {
