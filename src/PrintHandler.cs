@@ -1,5 +1,6 @@
 using System;
 using System.Drawing.Printing;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
@@ -206,7 +207,7 @@ public class PrintHandler
         }
     }
 
-    private string GenerateKOTHtml(System.Text.Json.JsonElement kotData)
+    internal string GenerateKOTHtml(System.Text.Json.JsonElement kotData)
     {
         var outletName = kotData.TryGetProperty("outlet_name", out var outletNameProp) ? outletNameProp.GetString() ?? "Restaurant" : "Restaurant";
         var kotNumber = kotData.TryGetProperty("kot_number", out var kotNumProp) ? kotNumProp.GetString() ?? "N/A" : "N/A";
@@ -223,10 +224,10 @@ public class PrintHandler
         {
             foreach (var item in items.EnumerateArray())
             {
-                int qty = item.TryGetProperty("quantity", out var qtyProp) ? qtyProp.GetInt32() : 1;
+                int qty = item.TryGetProperty("quantity", out var qtyProp) && qtyProp.ValueKind == JsonValueKind.Number ? (int)qtyProp.GetDecimal() : 1;
                 var name = item.TryGetProperty("name", out var nameProp) ? nameProp.GetString() ?? "Item" :
                           (item.TryGetProperty("item_name", out var itemNameProp) ? itemNameProp.GetString() ?? "Item" : "Item");
-                itemsHtml += $"<p>{qty}x {name}</p>";
+                itemsHtml += $"<p>{qty}x {WebUtility.HtmlEncode(name)}</p>";
             }
         }
 
@@ -234,7 +235,7 @@ public class PrintHandler
                 <!DOCTYPE html>
                 <html>
                 <head>
-                    <title>KOT - {orderNumber}</title>
+                    <title>KOT - {WebUtility.HtmlEncode(orderNumber)}</title>
                     <style>
                         body {{ font-family: monospace; padding: 20px; }}
                         h2 {{ margin: 0; }}
@@ -243,23 +244,23 @@ public class PrintHandler
                     </style>
                 </head>
                 <body>
-                    <h2>{outletName}</h2>
+                    <h2>{WebUtility.HtmlEncode(outletName)}</h2>
                     <h3>KITCHEN ORDER TICKET</h3>
-                    <p><strong>KOT:</strong> {kotNumber}</p>
-                    <p><strong>Order:</strong> {orderNumber}</p>
-                    <p><strong>Type:</strong> {orderType}</p>
-                    {(string.IsNullOrEmpty(table) ? "" : $"<p><strong>Table:</strong> {table}</p>")}
-                    <p><strong>Date:</strong> {date} {time}</p>
+                    <p><strong>KOT:</strong> {WebUtility.HtmlEncode(kotNumber)}</p>
+                    <p><strong>Order:</strong> {WebUtility.HtmlEncode(orderNumber)}</p>
+                    <p><strong>Type:</strong> {WebUtility.HtmlEncode(orderType)}</p>
+                    {(string.IsNullOrEmpty(table) ? "" : $"<p><strong>Table:</strong> {WebUtility.HtmlEncode(table)}</p>")}
+                    <p><strong>Date:</strong> {WebUtility.HtmlEncode(date)} {WebUtility.HtmlEncode(time)}</p>
                     <hr>
                     <h4>ITEMS:</h4>
                     {itemsHtml}
-                    {(string.IsNullOrEmpty(customerNotes) ? "" : $"<hr><p><strong>NOTES:</strong> {customerNotes}</p>")}
+                    {(string.IsNullOrEmpty(customerNotes) ? "" : $"<hr><p><strong>NOTES:</strong> {WebUtility.HtmlEncode(customerNotes)}</p>")}
                 </body>
                 </html>
             ";
     }
 
-    private string GenerateBillHtml(System.Text.Json.JsonElement billData)
+    internal string GenerateBillHtml(System.Text.Json.JsonElement billData)
     {
         // Check outlet data first, then fallback to top level
         var outletName = "Restaurant";
@@ -326,7 +327,7 @@ public class PrintHandler
                 decimal unitPrice = item.TryGetProperty("unit_price", out var unitPriceProp) ? unitPriceProp.GetDecimal() : 0;
                 decimal itemTotal = item.TryGetProperty("total_price", out var itemTotalProp) ? itemTotalProp.GetDecimal() : (unitPrice * qty);
 
-                itemsHtml += $"<p>{qty}x {name} - ₹{itemTotal:F2}</p>";
+                itemsHtml += $"<p>{qty}x {WebUtility.HtmlEncode(name)} - ₹{itemTotal:F2}</p>";
             }
         }
 
@@ -334,7 +335,7 @@ public class PrintHandler
                 <!DOCTYPE html>
                 <html>
                 <head>
-                    <title>Bill - {orderNumber}</title>
+                    <title>Bill - {WebUtility.HtmlEncode(orderNumber)}</title>
                     <style>
                         body {{ font-family: monospace; padding: 20px; }}
                         h2 {{ margin: 0; }}
@@ -344,11 +345,11 @@ public class PrintHandler
                     </style>
                 </head>
                 <body>
-                    <h2>{outletName}</h2>
-                    {(string.IsNullOrEmpty(outletAddress) ? "" : $"<p>{outletAddress}</p>")}
+                    <h2>{WebUtility.HtmlEncode(outletName)}</h2>
+                    {(string.IsNullOrEmpty(outletAddress) ? "" : $"<p>{WebUtility.HtmlEncode(outletAddress)}</p>")}
                     <hr>
-                    <p><strong>Order:</strong> {orderNumber}</p>
-                    <p><strong>Date:</strong> {date} {time}</p>
+                    <p><strong>Order:</strong> {WebUtility.HtmlEncode(orderNumber)}</p>
+                    <p><strong>Date:</strong> {WebUtility.HtmlEncode(date)} {WebUtility.HtmlEncode(time)}</p>
                     <hr>
                     <h4>ITEMS:</h4>
                     {itemsHtml}
