@@ -367,13 +367,13 @@ public class PrintHandler
     /// Print KOT to the configured USB, Bluetooth or Network printer using ESC/POS commands
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public async void PrintKOTToUSB(string kotDataJson)
+    public async Task<bool> PrintKOTToUSB(string kotDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             var registryPath = REGISTRY_KEY_PATH;
@@ -391,8 +391,7 @@ public class PrintHandler
                 // Print to USB using ESC/POS
                 var kotData = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(kotDataJson);
                 var escPosData = GenerateKOTEscPos(kotData);
-                RawPrinterHelper.SendBytesToPrinter(usbPrinterName, escPosData, "KOT");
-                return;
+                return RawPrinterHelper.SendBytesToPrinter(usbPrinterName, escPosData, "KOT");
             }
 
             // Check for Bluetooth printer
@@ -410,8 +409,7 @@ public class PrintHandler
             if (bluetoothDeviceId != 0)
             {
                 // Print to Bluetooth using ESC/POS
-                await PrintKOTToBluetooth(kotDataJson);
-                return;
+                return await PrintKOTToBluetooth(kotDataJson);
             }
 
             // Then check for Network printer
@@ -424,26 +422,26 @@ public class PrintHandler
 
             if (!string.IsNullOrEmpty(networkPrinterPath))
             {
-                PrintKOTToNetwork(kotDataJson);
-                return;
+                return PrintKOTToNetwork(kotDataJson);
             }
         }
         catch (Exception)
         {
         }
+        return false;
     }
 
     /// <summary>
     /// Print KOT to Network printer using ESC/POS commands
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public void PrintKOTToNetwork(string kotDataJson)
+    public bool PrintKOTToNetwork(string kotDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             var registryPath = REGISTRY_KEY_PATH;
@@ -456,7 +454,7 @@ public class PrintHandler
 
             if (string.IsNullOrEmpty(networkPrinterPath))
             {
-                return;
+                return false;
             }
 
             // Parse JSON and generate ESC/POS
@@ -464,10 +462,11 @@ public class PrintHandler
             byte[] escPosData = GenerateKOTEscPos(kotData);
 
             // Send to network printer
-            RawPrinterHelper.SendBytesToPrinter(networkPrinterPath, escPosData, "KOT");
+            return RawPrinterHelper.SendBytesToPrinter(networkPrinterPath, escPosData, "KOT");
         }
         catch (Exception)
         {
+            return false;
         }
     }
 
@@ -475,13 +474,13 @@ public class PrintHandler
     /// Print Bill to the configured USB, Bluetooth or Network printer using ESC/POS commands
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public async void PrintBillToUSB(string billDataJson)
+    public async Task<bool> PrintBillToUSB(string billDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             var registryPath = REGISTRY_KEY_PATH;
@@ -499,8 +498,7 @@ public class PrintHandler
                 // Print to USB using ESC/POS
                 var billData = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(billDataJson);
                 var escPosData = GenerateBillEscPos(billData);
-                RawPrinterHelper.SendBytesToPrinter(usbPrinterName, escPosData, "Bill");
-                return;
+                return RawPrinterHelper.SendBytesToPrinter(usbPrinterName, escPosData, "Bill");
             }
 
             // Check for Bluetooth printer
@@ -518,8 +516,7 @@ public class PrintHandler
             if (bluetoothDeviceId != 0)
             {
                 // Print to Bluetooth using ESC/POS
-                await PrintBillToBluetooth(billDataJson);
-                return;
+                return await PrintBillToBluetooth(billDataJson);
             }
 
             // Then check for Network printer
@@ -532,26 +529,26 @@ public class PrintHandler
 
             if (!string.IsNullOrEmpty(networkPrinterPath))
             {
-                PrintBillToNetwork(billDataJson);
-                return;
+                return PrintBillToNetwork(billDataJson);
             }
         }
         catch (Exception)
         {
         }
+        return false;
     }
 
     /// <summary>
     /// Print Bill to Network printer using ESC/POS commands
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public void PrintBillToNetwork(string billDataJson)
+    public bool PrintBillToNetwork(string billDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             var registryPath = REGISTRY_KEY_PATH;
@@ -564,7 +561,7 @@ public class PrintHandler
 
             if (string.IsNullOrEmpty(networkPrinterPath))
             {
-                return;
+                return false;
             }
 
             // Parse JSON and generate ESC/POS
@@ -572,10 +569,11 @@ public class PrintHandler
             byte[] escPosData = GenerateBillEscPos(billData);
 
             // Send to network printer
-            RawPrinterHelper.SendBytesToPrinter(networkPrinterPath, escPosData, "Bill");
+            return RawPrinterHelper.SendBytesToPrinter(networkPrinterPath, escPosData, "Bill");
         }
         catch (Exception)
         {
+            return false;
         }
     }
 
@@ -583,18 +581,18 @@ public class PrintHandler
     /// Print KOT to Bluetooth printer
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public async Task PrintKOTToBluetooth(string kotDataJson)
+    public async Task<bool> PrintKOTToBluetooth(string kotDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             if (_bluetoothManager == null)
             {
-                return;
+                return false;
             }
 
             // Get Bluetooth device ID from registry
@@ -612,7 +610,7 @@ public class PrintHandler
 
             if (deviceId == 0)
             {
-                return;
+                return false;
             }
 
             // Parse JSON data
@@ -625,16 +623,17 @@ public class PrintHandler
             bool connected = await _bluetoothManager.Connect(deviceId);
             if (!connected)
             {
-                return;
+                return false;
             }
 
             // Send ESC/POS data via Bluetooth
             // Convert bytes to hex string (without separators) for Bluetooth
             string hexString = BitConverter.ToString(escPosData).Replace("-", "");
-            await _bluetoothManager.Write(deviceId, hexString);
+            return await _bluetoothManager.Write(deviceId, hexString);
         }
         catch (Exception)
         {
+            return false;
         }
     }
 
@@ -642,18 +641,18 @@ public class PrintHandler
     /// Print Bill to Bluetooth printer
     /// </summary>
     [SupportedOSPlatform("windows10.0.17763.0")]
-    public async Task PrintBillToBluetooth(string billDataJson)
+    public async Task<bool> PrintBillToBluetooth(string billDataJson)
     {
         try
         {
             if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763, 0))
             {
-                return;
+                return false;
             }
 
             if (_bluetoothManager == null)
             {
-                return;
+                return false;
             }
 
             // Get Bluetooth device ID from registry
@@ -671,7 +670,7 @@ public class PrintHandler
 
             if (deviceId == 0)
             {
-                return;
+                return false;
             }
 
             // Parse JSON data
@@ -684,16 +683,17 @@ public class PrintHandler
             bool connected = await _bluetoothManager.Connect(deviceId);
             if (!connected)
             {
-                return;
+                return false;
             }
 
             // Send ESC/POS data via Bluetooth
             // Convert bytes to hex string (without separators) for Bluetooth
             string hexString = BitConverter.ToString(escPosData).Replace("-", "");
-            await _bluetoothManager.Write(deviceId, hexString);
+            return await _bluetoothManager.Write(deviceId, hexString);
         }
         catch (Exception)
         {
+            return false;
         }
     }
 

@@ -447,7 +447,7 @@ namespace BrinoNix
                 bool printSuccess = false;
                 
                 // Only "kot" and "bill" (in any letter case) are handled. Any other type, or a
-                // null type, returns without marking the job completed or failed.
+                // null type, is reported failed below, as is a job that no printer printed.
                 if (job.Type?.ToLower() == "kot")
                 {
                     // Try USB first, then Network
@@ -458,16 +458,15 @@ namespace BrinoNix
                         {
                             try
                             {
-                                _printHandler.PrintKOTToUSB(printData);
-                                return true;
+                                return _printHandler.PrintKOTToUSB(printData);
                             }
                             catch
                             {
-                                return false;
+                                return Task.FromResult(false);
                             }
-                        });
-                        // A USB failure is swallowed and returns false, so the network printer
-                        // gets a chance before the job is left unreported.
+                        }).Task.Unwrap();
+                        // A USB failure returns false, so the network printer gets a chance
+                        // before the job is reported failed.
                         if (printSuccess)
                         {
                             await MarkJobAsCompleted(job.Id);
@@ -481,8 +480,7 @@ namespace BrinoNix
                         {
                             try
                             {
-                                _printHandler.PrintKOTToNetwork(printData);
-                                return true;
+                                return _printHandler.PrintKOTToNetwork(printData);
                             }
                             catch
                             {
@@ -507,14 +505,13 @@ namespace BrinoNix
                         {
                             try
                             {
-                                _printHandler.PrintBillToUSB(printData);
-                                return true;
+                                return _printHandler.PrintBillToUSB(printData);
                             }
                             catch
                             {
-                                return false;
+                                return Task.FromResult(false);
                             }
-                        });
+                        }).Task.Unwrap();
                         if (printSuccess)
                         {
                             await MarkJobAsCompleted(job.Id);
@@ -528,8 +525,7 @@ namespace BrinoNix
                         {
                             try
                             {
-                                _printHandler.PrintBillToNetwork(printData);
-                                return true;
+                                return _printHandler.PrintBillToNetwork(printData);
                             }
                             catch
                             {
@@ -545,12 +541,13 @@ namespace BrinoNix
                     
                     // Neither worked
                 }
+
+                await MarkJobAsFailed(job.Id, job.Type?.ToLower() is "kot" or "bill" ? "No configured printer printed the job" : $"Unknown print job type: {job.Type}");
             }
             catch (Exception ex)
             {
                 // Serialization and dispatcher errors are reported with the exception message.
-                // Print errors themselves are caught inside the dispatcher lambdas and never reach
-                // here.
+                // Print errors themselves come back as false from the dispatcher lambdas.
                 await MarkJobAsFailed(job.Id, ex.Message);
             }
         }
