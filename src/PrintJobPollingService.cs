@@ -134,7 +134,8 @@ namespace BrinoNix
                 // Its stale entries are dropped by the 24-hour filter on the next load.
                 if (key != null && _processedJobIds.Count > 0)
                 {
-                    var processedIdsJson = JsonSerializer.Serialize(_processedJobIds);
+                    string processedIdsJson;
+                    lock (_processedJobIds) processedIdsJson = JsonSerializer.Serialize(_processedJobIds);
                     key.SetValue("processed_job_ids", processedIdsJson);
                 }
             }
@@ -151,15 +152,19 @@ namespace BrinoNix
                 // Remove jobs older than 24 hours to prevent indefinite growth
                 var cutoffTime = DateTime.Now.AddHours(-24);
                 // The list is materialized first because removing entries while enumerating the
-                // dictionary would throw.
-                var oldJobIds = _processedJobIds
-                    .Where(kvp => kvp.Value < cutoffTime)
-                    .Select(kvp => kvp.Key)
-                    .ToList();
-                
-                foreach (var oldJobId in oldJobIds)
+                // dictionary would throw. The lock keeps a poll on a pool thread from adding ids
+                // meanwhile, as Stop and the save run on the caller's thread.
+                lock (_processedJobIds)
                 {
-                    _processedJobIds.Remove(oldJobId);
+                    var oldJobIds = _processedJobIds
+                        .Where(kvp => kvp.Value < cutoffTime)
+                        .Select(kvp => kvp.Key)
+                        .ToList();
+                    
+                    foreach (var oldJobId in oldJobIds)
+                    {
+                        _processedJobIds.Remove(oldJobId);
+                    }
                 }
             }
             catch (Exception)
@@ -391,14 +396,17 @@ namespace BrinoNix
                 foreach (var job in jobs)
                 {
                     // Skip if already processed
-                    if (_processedJobIds.ContainsKey(job.Id))
+                    lock (_processedJobIds)
                     {
-                        continue;
+                        if (_processedJobIds.ContainsKey(job.Id))
+                        {
+                            continue;
+                        }
                     }
 
                     await ProcessPrintJob(job);
                     // Mark as processed with timestamp
-                    _processedJobIds[job.Id] = DateTime.Now;
+                    lock (_processedJobIds) _processedJobIds[job.Id] = DateTime.Now;
                     
                     // Clean up old jobs periodically (every 50 jobs to reduce I/O)
                     if (_processedJobIds.Count % 50 == 0)
