@@ -52,7 +52,7 @@ namespace BrinoNix
                         }
                         catch
                         {
-                            status = "Ready";
+                            status = "Unknown";
                         }
 
                         printers.Add(new PrinterInfo
@@ -240,8 +240,11 @@ namespace BrinoNix
                     // The test bill sends a payload with an empty item list, so no real order data
                     // is needed.
                     string testData = "{\"items\":[]}";
-                    _printHandler?.PrintBillToUSB(testData);
-                    MessageBox.Show("Test Bill sent!", "Success");
+                    if (_printHandler != null)
+                    {
+                        _printHandler.PrintBillToUSB(testData);
+                        MessageBox.Show("Test Bill sent!", "Success");
+                    }
                 }
             }
             catch (Exception ex)
