@@ -504,11 +504,13 @@ namespace BrinoNix
                                               host == "::1" ||
                                               host == "[::1]";
                             
-                            bool isPrivateNetwork = host.StartsWith("192.168.") || 
+                            // Only a literal IP address counts, so a name such as 10.example.com does not
+                            bool isPrivateNetwork = System.Net.IPAddress.TryParse(host, out _) &&
+                                                   (host.StartsWith("192.168.") || 
                                                    host.StartsWith("10.") ||
                                                    (host.StartsWith("172.") && 
                                                     int.TryParse(host.Split('.')[1], out int thirdOctet) && 
-                                                    thirdOctet >= 16 && thirdOctet <= 31);
+                                                    thirdOctet >= 16 && thirdOctet <= 31));
                             
                             // Check if port is 3000 (our local order sync server)
                             bool isLocalServer = uri.Port == 3000;
@@ -516,9 +518,9 @@ namespace BrinoNix
                             // Check if this is our self-signed certificate (contains our subject name)
                             bool isOurCertificate = args.ServerCertificate?.Subject?.Contains("LocalOrderSync", StringComparison.OrdinalIgnoreCase) ?? false;
                             
-                            if ((isLocalhost || isPrivateNetwork || isLocalServer) && isOurCertificate)
+                            if ((isLocalhost || isPrivateNetwork) && isLocalServer && isOurCertificate)
                             {
-                                // Allow our self-signed certificate for local network connections or our local server
+                                // Allow our self-signed certificate for an order sync server on this machine or the local network
                                 Console.WriteLine($"✅ Allowing self-signed certificate for local network: {args.RequestUri}");
                                 Console.WriteLine($"   Host: {host}, Port: {uri.Port}, IsLocalhost: {isLocalhost}, IsPrivateNetwork: {isPrivateNetwork}");
                                 args.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
