@@ -599,6 +599,9 @@ namespace BrinoNix
                         // Wait for WebView2 to be ready, then clear caches via JavaScript
                         webView.CoreWebView2.DOMContentLoaded += async (sender, args) =>
                         {
+                            // The handler stays attached: only the loads before the first clear may clear
+                            if (!_shouldClearCachesOnLoad)
+                                return;
                             // Wait a bit for page to fully load
                             await Task.Delay(2000);
                             await ClearWebCachesViaJavaScriptAsync();
