@@ -633,6 +633,7 @@ namespace BrinoNix
                         else
                         {
                             // Page loaded successfully
+                            var wasShowingFallback = _isShowingFallback;
                             _isShowingFallback = false;
                             
                             // Check server reachability and notify bundled site
@@ -660,7 +661,7 @@ namespace BrinoNix
                             else
                             {
                                 // Server unreachable, restart retry timer in case we were showing fallback
-                                if (_isShowingFallback)
+                                if (wasShowingFallback)
                                 {
                                     _retryTimer?.Start();
                                 }
