@@ -692,7 +692,7 @@ namespace BrinoNix
                 var fullUrl = new Uri($"{uri.Scheme}://{uri.Host}");
                 
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5));
-                var response = await _httpClient.GetAsync(fullUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+                using var response = await _httpClient.GetAsync(fullUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                 return response.IsSuccessStatusCode;
             }
             catch
