@@ -1040,7 +1040,7 @@ namespace BrinoNix
                                     // Parse JSON string result
                                     if (checkResult != null && checkResult.StartsWith("\"") && checkResult.EndsWith("\""))
                                     {
-                                        checkResult = checkResult.Substring(1, checkResult.Length - 2).Replace("\\\"", "\"").Replace("\\n", "\n").Replace("\\r", "\r");
+                                        checkResult = JsonSerializer.Deserialize<string>(checkResult);
                                     }
                                     
                                     if (checkResult != "pending" && checkResult != "\"pending\"" && !string.IsNullOrWhiteSpace(checkResult))
