@@ -1094,6 +1094,8 @@ namespace BrinoNix
                                 
                                 var escapedLocalId = EscapeJavaScriptString(localId);
                                 var escapedStatus = EscapeJavaScriptString(status);
+                                // The async function's result lands in a global of this call's own, read back below
+                                var resultName = "__orderStatusResult_" + Guid.NewGuid().ToString("N");
                                 
                                 var script = $@"
                                 (async function() {{
@@ -1107,9 +1109,18 @@ namespace BrinoNix
                                         console.error('Error updating order status:', e);
                                         return 'false';
                                     }}
-                                }})();
+                                }})().then(function(r) {{ window.{resultName} = r; }});
                             ";
-                                var result = await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                await webView.CoreWebView2.ExecuteScriptAsync(script);
+                                
+                                // Wait for the result (check every 100ms, max 5 seconds)
+                                var result = "null";
+                                for (int i = 0; i < 50 && result == "null"; i++)
+                                {
+                                    await System.Threading.Tasks.Task.Delay(100);
+                                    result = await webView.CoreWebView2.ExecuteScriptAsync($"window.{resultName} ?? null");
+                                }
+                                await webView.CoreWebView2.ExecuteScriptAsync($"delete window.{resultName};");
                                 tcs.SetResult(result == "true" || result == "\"true\"");
                             }
                             catch (Exception ex)
