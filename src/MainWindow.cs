@@ -1609,6 +1609,7 @@ namespace BrinoNix
                 {
                     var userAuthScript = @"
                         (async function() {
+                            window.__userAuthResult = null; // a result of an earlier call on this page is not this call's
                             try {
                                 // Check if we have a valid session by trying to get user info
                                 const response = await fetch('/api/user', {
@@ -1717,6 +1718,7 @@ namespace BrinoNix
                     
                     var tokenScript = @"
                         (async function() {
+                            window.__tokenResult = null; // a result of an earlier call on this page is not this call's
                             try {
                                 await new Promise(r => setTimeout(r, 500));
                                 
@@ -1823,8 +1825,14 @@ namespace BrinoNix
                         ";
                         await webView.CoreWebView2.ExecuteScriptAsync(checkReadyScript);
                         
-                        // Try again
-                        tokenResult = await webView.CoreWebView2.ExecuteScriptAsync(tokenScript);
+                        // Try again: the async script itself only returns a promise, so its result is read back
+                        await webView.CoreWebView2.ExecuteScriptAsync(tokenScript);
+                        tokenResult = null;
+                        for (int i = 0; i < tokenMaxAttempts && (string.IsNullOrWhiteSpace(tokenResult) || tokenResult == "null"); i++)
+                        {
+                            await Task.Delay(500);
+                            tokenResult = await webView.CoreWebView2.ExecuteScriptAsync("(function() { return window.__tokenResult || null; })();");
+                        }
                         if (tokenResult == "null" || tokenResult == "undefined" || string.IsNullOrWhiteSpace(tokenResult) || tokenResult == "{}")
                         {
                             // Last resort: try to get from localStorage

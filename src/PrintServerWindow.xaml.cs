@@ -109,9 +109,11 @@ namespace BrinoNix
                         // The function is async, so ExecuteScriptAsync returns as soon as the
                         // promise is created, not when the fetch ends. The outcome is written to
                         // window.__outletIdResult and read back by the polling loop below. Every
-                        // path sets that variable, including HTTP failure and exceptions.
+                        // path sets that variable, including HTTP failure and exceptions. It is cleared
+                        // first, so a result left by an earlier call on this page is not read.
                         string userOutletIdScript = @"
                             (async function() {
+                                window.__outletIdResult = null;
                                 try {
                                     const response = await fetch('/api/user', {
                                         method: 'GET',
@@ -213,6 +215,7 @@ namespace BrinoNix
                 // Now fetch the token from the endpoint
                 string fetchTokenScript = @"
                     (async function() {
+                        window.__tokenResult = null; // a result of an earlier call on this page is not this call's
                         try {
                             await new Promise(r => setTimeout(r, 800));
                             
