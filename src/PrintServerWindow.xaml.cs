@@ -518,7 +518,7 @@ namespace BrinoNix
                 var pixelData = writer.Write(text);
 
                 // Copy pixel data to a new bitmap
-                var bitmap = new System.Drawing.Bitmap(pixelData.Width, pixelData.Height, 
+                using var bitmap = new System.Drawing.Bitmap(pixelData.Width, pixelData.Height, 
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 
                 var bitmapData = bitmap.LockBits(
