@@ -210,11 +210,10 @@ namespace BrinoNix.Bluetooth
                                 if (macPortion.Contains("-"))
                                 {
                                     string[] macAndSerial = macPortion.Split('-');
-                                    string potentialMac = macAndSerial[0];
+                                    // The id reads "BluetoothLE<adapter address>-<device address>":
+                                    // the device's own address is the part after the dash.
+                                    string potentialMac = macAndSerial[1];
                                     
-                                    // Only the "BluetoothLE" prefix is removed here.
-                                    // ExtractBluetoothAddress also removes "Bluetooth", so the two
-                                    // parsers can disagree on the same id.
                                     potentialMac = potentialMac.Replace("BluetoothLE", "");
                                     
                                     // Try to parse as MAC address
@@ -845,13 +844,14 @@ namespace BrinoNix.Bluetooth
             // Try to extract from device ID
             if (deviceInfo.Id.Contains("#"))
             {
-                // The id text after the first '#' and before the first '-' is taken as the MAC
-                // once "BluetoothLE" or "Bluetooth" is removed. "BluetoothLE" is replaced first,
-                // so its "LE" suffix isn't left behind.
+                // The id text after the first '#' reads "<prefix><adapter address>-<device
+                // address>", so the device's MAC is the part after the '-'; the prefixes are
+                // removed in case it carries one. "BluetoothLE" is replaced first, so its "LE"
+                // suffix isn't left behind.
                 string macPart = deviceInfo.Id.Split('#')[1];
                 if (macPart.Contains("-"))
                 {
-                    string potentialMac = macPart.Split('-')[0].Replace("BluetoothLE", "").Replace("Bluetooth", "");
+                    string potentialMac = macPart.Split('-')[1].Replace("BluetoothLE", "").Replace("Bluetooth", "");
                     string[] parts = potentialMac.Split(':');
                     if (parts.Length == 6)
                     {
