@@ -446,9 +446,21 @@ namespace BrinoNix.Bluetooth
 
                 if (servicesResult.Services != null && servicesResult.Services.Count > 0)
                 {
-                    // Store the services for use in write operations
-                    _gattServices[deviceId] = servicesResult.Services[0];
-                    return true;
+                    // Store the service for use in write operations: the first with a writable
+                    // characteristic, past the generic access and attribute services of every device
+                    foreach (var service in servicesResult.Services)
+                    {
+                        if (service.Uuid == GattServiceUuids.GenericAccess || service.Uuid == GattServiceUuids.GenericAttribute)
+                            continue;
+                        var charResult = await service.GetCharacteristicsAsync();
+                        if (charResult.Status == GattCommunicationStatus.Success && charResult.Characteristics.Any(c =>
+                                c.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write) ||
+                                c.CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse)))
+                        {
+                            _gattServices[deviceId] = service;
+                            return true;
+                        }
+                    }
                 }
 
                 return false;
