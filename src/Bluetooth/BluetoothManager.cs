@@ -604,8 +604,7 @@ namespace BrinoNix.Bluetooth
                     if (charResult.Characteristics != null)
                     {
                         // The first characteristic with Write or WriteWithoutResponse is chosen.
-                        // The write still requests a response, which a WriteWithoutResponse-only
-                        // characteristic may reject.
+                        // The write asks for a response only where the characteristic offers one.
                         foreach (var characteristic in charResult.Characteristics)
                         {
                             if (characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write) ||
@@ -623,7 +622,8 @@ namespace BrinoNix.Bluetooth
                         // The whole buffer is sent in one write. A payload larger than the
                         // characteristic accepts returns a non-success status, and this method
                         // then returns false.
-                        var writeResult = await writableChar.WriteValueAsync(writer, GattWriteOption.WriteWithResponse);
+                        var writeResult = await writableChar.WriteValueAsync(writer,
+                            writableChar.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write) ? GattWriteOption.WriteWithResponse : GattWriteOption.WriteWithoutResponse);
                         
                         if (writeResult == GattCommunicationStatus.Success)
                         {
