@@ -579,6 +579,9 @@ namespace BrinoNix.Bluetooth
                     }
                     catch (Exception)
                     {
+                        // The link is gone: drop the socket so that the next Connect opens a new one
+                        _rfcommSockets.Remove(deviceId);
+                        socket.Dispose();
                         return false;
                     }
                 }
