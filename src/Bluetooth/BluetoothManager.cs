@@ -473,6 +473,7 @@ namespace BrinoNix.Bluetooth
 
         private async Task<bool> TryConnectRFCOMM(ulong deviceId)
         {
+            Windows.Networking.Sockets.StreamSocket? socket = null;
             try
             {
                 if (_rfcommSockets.ContainsKey(deviceId) && _rfcommSockets[deviceId] != null)
@@ -519,7 +520,7 @@ namespace BrinoNix.Bluetooth
                     return false;
                 }
                 
-                var socket = new Windows.Networking.Sockets.StreamSocket();
+                socket = new Windows.Networking.Sockets.StreamSocket();
                 // This protection level permits an encrypted link without authentication.
                 var connectTask = socket.ConnectAsync(service.ConnectionHostName, service.ConnectionServiceName, Windows.Networking.Sockets.SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication).AsTask();
                 var connectTimeoutTask = Task.Delay(10000); // 10 second timeout for connection
@@ -541,6 +542,7 @@ namespace BrinoNix.Bluetooth
             }
             catch (Exception)
             {
+                socket?.Dispose();
                 return false;
             }
         }
