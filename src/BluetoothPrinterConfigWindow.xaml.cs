@@ -96,8 +96,8 @@ namespace BrinoNix
                                         if (bleDevice != null && !string.IsNullOrWhiteSpace(bleDevice.Name))
                                         {
                                             deviceName = bleDevice.Name;
-                                            bleDevice.Dispose();
                                         }
+                                        bleDevice?.Dispose();
                                     }
                                     catch
                                     {
@@ -249,7 +249,7 @@ namespace BrinoNix
                 {
                     // The live lookup runs only when a manager was supplied, even though the call
                     // itself does not use the manager.
-                    var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
+                    using var device = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromBluetoothAddressAsync(deviceId);
                     if (device != null && !string.IsNullOrWhiteSpace(device.Name))
                     {
                         textBlock.Text = device.Name;

@@ -714,14 +714,13 @@ namespace BrinoNix.Bluetooth
                         {
                             try
                             {
-                                // This instance is disposed only when it has a usable name.
-                                // Otherwise it is dropped undisposed.
+                                // This instance is only asked for its name, then disposed.
                                 var bleAdapter = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
                                 if (bleAdapter != null && !string.IsNullOrWhiteSpace(bleAdapter.Name))
                                 {
                                     deviceName = bleAdapter.Name;
-                                    bleAdapter.Dispose();
                                 }
+                                bleAdapter?.Dispose();
                             }
                             catch
                             {
