@@ -214,8 +214,6 @@ namespace BrinoNix.Bluetooth
                                     // the device's own address is the part after the dash.
                                     string potentialMac = macAndSerial[1];
                                     
-                                    potentialMac = potentialMac.Replace("BluetoothLE", "");
-                                    
                                     // Try to parse as MAC address
                                     string[] macParts = potentialMac.Split(':');
                                     if (macParts.Length == 6)
@@ -861,13 +859,11 @@ namespace BrinoNix.Bluetooth
             if (deviceInfo.Id.Contains("#"))
             {
                 // The id text after the first '#' reads "<prefix><adapter address>-<device
-                // address>", so the device's MAC is the part after the '-'; the prefixes are
-                // removed in case it carries one. "BluetoothLE" is replaced first, so its "LE"
-                // suffix isn't left behind.
+                // address>", so the device's MAC is the part after the '-'.
                 string macPart = deviceInfo.Id.Split('#')[1];
                 if (macPart.Contains("-"))
                 {
-                    string potentialMac = macPart.Split('-')[1].Replace("BluetoothLE", "").Replace("Bluetooth", "");
+                    string potentialMac = macPart.Split('-')[1];
                     string[] parts = potentialMac.Split(':');
                     if (parts.Length == 6)
                     {
