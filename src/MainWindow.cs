@@ -509,8 +509,8 @@ namespace BrinoNix
                                                    (host.StartsWith("192.168.") || 
                                                    host.StartsWith("10.") ||
                                                    (host.StartsWith("172.") && 
-                                                    int.TryParse(host.Split('.')[1], out int thirdOctet) && 
-                                                    thirdOctet >= 16 && thirdOctet <= 31));
+                                                    int.TryParse(host.Split('.')[1], out int secondOctet) && 
+                                                    secondOctet >= 16 && secondOctet <= 31));
                             
                             // Check if port is 3000 (our local order sync server)
                             bool isLocalServer = uri.Port == 3000;
