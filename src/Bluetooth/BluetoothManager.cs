@@ -621,11 +621,11 @@ namespace BrinoNix.Bluetooth
 
                     if (writableChar != null)
                     {
-                        var writer = data.AsBuffer();
+                        var buffer = data.AsBuffer();
                         // The whole buffer is sent in one write. A payload larger than the
                         // characteristic accepts returns a non-success status, and this method
                         // then returns false.
-                        var writeResult = await writableChar.WriteValueAsync(writer,
+                        var writeResult = await writableChar.WriteValueAsync(buffer,
                             writableChar.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write) ? GattWriteOption.WriteWithResponse : GattWriteOption.WriteWithoutResponse);
                         
                         if (writeResult == GattCommunicationStatus.Success)
@@ -713,12 +713,12 @@ namespace BrinoNix.Bluetooth
                             try
                             {
                                 // This instance is only asked for its name, then disposed.
-                                var bleAdapter = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
-                                if (bleAdapter != null && !string.IsNullOrWhiteSpace(bleAdapter.Name))
+                                var bleDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                                if (bleDevice != null && !string.IsNullOrWhiteSpace(bleDevice.Name))
                                 {
-                                    deviceName = bleAdapter.Name;
+                                    deviceName = bleDevice.Name;
                                 }
-                                bleAdapter?.Dispose();
+                                bleDevice?.Dispose();
                             }
                             catch
                             {
