@@ -264,17 +264,16 @@ namespace BrinoNix
             }
 
             // Fallback: show device ID in a readable format
-            var addressBytes2 = new byte[6];
+            var addressBytes = new byte[6];
             // Takes the low 48 bits of the id as six bytes, least significant first, as in
             // LoadPrinters.
             for (int i = 0; i < 6; i++)
             {
-                addressBytes2[i] = (byte)((deviceId >> (i * 8)) & 0xFF);
+                addressBytes[i] = (byte)((deviceId >> (i * 8)) & 0xFF);
             }
             // Bytes are printed most significant first, so 0x001122334455 is shown as "Device
             // 00:11:22:33:44:55".
-            var address2Str = $"Device {addressBytes2[5]:X2}:{addressBytes2[4]:X2}:{addressBytes2[3]:X2}:{addressBytes2[2]:X2}:{addressBytes2[1]:X2}:{addressBytes2[0]:X2}";
-            textBlock.Text = address2Str;
+            textBlock.Text = $"Device {addressBytes[5]:X2}:{addressBytes[4]:X2}:{addressBytes[3]:X2}:{addressBytes[2]:X2}:{addressBytes[1]:X2}:{addressBytes[0]:X2}";
             textBlock.Foreground = System.Windows.Media.Brushes.Green;
         }
 
