@@ -41,7 +41,7 @@ namespace BrinoNix
                         string status = "Unknown";
                         try
                         {
-                            if (queue.QueueStatus == PrintQueueStatus.None || queue.QueueStatus == PrintQueueStatus.None)
+                            if (queue.QueueStatus == PrintQueueStatus.None)
                             {
                                 status = "Ready";
                             }
