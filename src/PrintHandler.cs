@@ -196,10 +196,8 @@ public class PrintHandler
             printScript.AppendLine("    }");
             printScript.AppendLine("})();");
 
-            string finalScript = printScript.ToString();
-
             // Execute print dialog
-            await _webView.ExecuteScriptAsync(finalScript);
+            await _webView.ExecuteScriptAsync(printScript.ToString());
         }
         catch (Exception ex)
         {
@@ -376,12 +374,10 @@ public class PrintHandler
                 return false;
             }
 
-            var registryPath = REGISTRY_KEY_PATH;
-
             // Check for USB printer
             string? usbPrinterName = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 usbPrinterName = key?.GetValue("kot_printer")?.ToString();
             }
@@ -397,7 +393,7 @@ public class PrintHandler
             // Check for Bluetooth printer
             ulong bluetoothDeviceId = 0;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 var deviceIdValue = key?.GetValue("bluetooth_kot_device_id");
                 if (deviceIdValue != null && ulong.TryParse(deviceIdValue.ToString(), out ulong deviceId) && deviceId != 0)
@@ -415,7 +411,7 @@ public class PrintHandler
             // Then check for Network printer
             string? networkPrinterPath = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 networkPrinterPath = key?.GetValue("network_kot_printer")?.ToString();
             }
@@ -444,10 +440,9 @@ public class PrintHandler
                 return false;
             }
 
-            var registryPath = REGISTRY_KEY_PATH;
             string? networkPrinterPath = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 networkPrinterPath = key?.GetValue("network_kot_printer")?.ToString();
             }
@@ -483,12 +478,10 @@ public class PrintHandler
                 return false;
             }
 
-            var registryPath = REGISTRY_KEY_PATH;
-
             // Check for USB printer
             string? usbPrinterName = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 usbPrinterName = key?.GetValue("bill_printer")?.ToString();
             }
@@ -504,7 +497,7 @@ public class PrintHandler
             // Check for Bluetooth printer
             ulong bluetoothDeviceId = 0;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 var deviceIdValue = key?.GetValue("bluetooth_bill_device_id");
                 if (deviceIdValue != null && ulong.TryParse(deviceIdValue.ToString(), out ulong deviceId) && deviceId != 0)
@@ -522,7 +515,7 @@ public class PrintHandler
             // Then check for Network printer
             string? networkPrinterPath = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 networkPrinterPath = key?.GetValue("network_bill_printer")?.ToString();
             }
@@ -551,10 +544,9 @@ public class PrintHandler
                 return false;
             }
 
-            var registryPath = REGISTRY_KEY_PATH;
             string? networkPrinterPath = null;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 networkPrinterPath = key?.GetValue("network_bill_printer")?.ToString();
             }
@@ -596,10 +588,9 @@ public class PrintHandler
             }
 
             // Get Bluetooth device ID from registry
-            var registryPath = REGISTRY_KEY_PATH;
             ulong deviceId = 0;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 var deviceIdValue = key?.GetValue("bluetooth_kot_device_id");
                 if (deviceIdValue != null && ulong.TryParse(deviceIdValue.ToString(), out ulong parsedDeviceId))
@@ -656,10 +647,9 @@ public class PrintHandler
             }
 
             // Get Bluetooth device ID from registry
-            var registryPath = REGISTRY_KEY_PATH;
             ulong deviceId = 0;
 
-            using (var key = Registry.CurrentUser.OpenSubKey(registryPath))
+            using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY_PATH))
             {
                 var deviceIdValue = key?.GetValue("bluetooth_bill_device_id");
                 if (deviceIdValue != null && ulong.TryParse(deviceIdValue.ToString(), out ulong parsedDeviceId))
@@ -893,9 +883,7 @@ public class PrintHandler
 
         // Convert string to ISO-8859-1 (Latin-1) byte array
         // ESC/POS printers typically use this encoding for special characters
-        byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(sb.ToString());
-        
-        return bytes;
+        return Encoding.GetEncoding("ISO-8859-1").GetBytes(sb.ToString());
     }
 
     /// <summary>
@@ -1188,8 +1176,6 @@ public class PrintHandler
 
         // Convert string to byte array properly
         // For ESC/POS printers, we need to encode the special ESC/POS ASCII/Latin-1 codepage properly
-        byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(sb.ToString());
-        
-        return bytes;
+        return Encoding.GetEncoding("ISO-8859-1").GetBytes(sb.ToString());
     }
 }
