@@ -28,7 +28,7 @@ namespace BrinoNix
         {
             InitializeComponent();
             
-            _mainWebView = mainWebView ?? null;
+            _mainWebView = mainWebView;
             
             // Set up WebView2
             Loaded += PrintServerWindow_Loaded;
@@ -192,8 +192,7 @@ namespace BrinoNix
                                 // Handle both number and string types
                                 if (userOutletIdProp.ValueKind == System.Text.Json.JsonValueKind.Number)
                                 {
-                                    var outletIdNum = userOutletIdProp.GetInt32();
-                                    outletId = outletIdNum.ToString(); // Convert number to string
+                                    outletId = userOutletIdProp.GetInt32().ToString(); // Convert number to string
                                 }
                                 else if (userOutletIdProp.ValueKind == System.Text.Json.JsonValueKind.String)
                                 {
@@ -539,8 +538,6 @@ namespace BrinoNix
                     // throws. Save would otherwise fail on a locked bitmap.
                     bitmap.UnlockBits(bitmapData);
                 }
-
-                if (bitmap == null) return null;
 
                 using (var ms = new MemoryStream())
                 {
