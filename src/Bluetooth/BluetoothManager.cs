@@ -807,9 +807,7 @@ namespace BrinoNix.Bluetooth
 
                 // A failure in the RFCOMM pass is swallowed, so the BLE results are still
                 // returned.
-                string jsonResult = JsonSerializer.Serialize(devices);
-                
-                return jsonResult;
+                return JsonSerializer.Serialize(devices);
             }
             catch (Exception)
             {
