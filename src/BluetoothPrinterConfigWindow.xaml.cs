@@ -134,7 +134,7 @@ namespace BrinoNix
                                     Address = deviceAddress
                                 });
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 // Skip invalid devices
                                 continue;
@@ -212,7 +212,7 @@ namespace BrinoNix
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ignore errors
             }
@@ -510,7 +510,7 @@ namespace BrinoNix
                     return true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Connection failed, but configuration is already saved
                 return false;
@@ -535,7 +535,7 @@ namespace BrinoNix
                     key?.SetValue(registryKey, deviceId.ToString());
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ignore errors
             }

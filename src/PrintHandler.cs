@@ -62,7 +62,7 @@ public class PrintHandler
 
             return true;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return false;
         }
@@ -92,7 +92,7 @@ public class PrintHandler
 
             return true;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return false;
         }
@@ -199,7 +199,7 @@ public class PrintHandler
             // Execute print dialog
             await _webView.ExecuteScriptAsync(printScript.ToString());
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             throw; // Re-throw to let PrintKOT/PrintBill handle it
         }
