@@ -117,7 +117,7 @@ namespace BrinoNix
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
 
@@ -144,7 +144,7 @@ namespace BrinoNix
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
 

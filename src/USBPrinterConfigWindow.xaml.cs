@@ -219,7 +219,7 @@ namespace BrinoNix
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
 
@@ -249,7 +249,7 @@ namespace BrinoNix
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
 
@@ -280,7 +280,7 @@ namespace BrinoNix
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"{ex.Message}", "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
         }
 
